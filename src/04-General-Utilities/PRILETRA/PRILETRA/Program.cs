@@ -136,7 +136,7 @@ namespace PRILETRA
                         StopLiveView();
                         break;
                     case "start":
-                        if (wssv != null && wssv.IsListening)
+                        if (_wssv.IsServerStarted)
                         {
                             Console.WriteLine("SERVER ALREADY STARTED");
                             break;
@@ -329,15 +329,18 @@ namespace PRILETRA
                     if (!frame.Empty())
                     {
                         byte[] frameBytes = frame.ToBytes(".jpg");
-                        if (isRecording)
+                        lock (LvLock)
                         {
-                            if (videoWriter != null && videoWriter.IsOpened())
+                            if (isRecording)
                             {
-                                videoWriter.Write(frame);
-                            }
-                            else
-                            {
-                                videoWriter = new VideoWriter(Path.Combine(savePath, GenerateFileName(savePath)), FourCC.MP4V, 24, new OpenCvSharp.Size(frame.Width, frame.Height));
+                                if (videoWriter != null && videoWriter.IsOpened())
+                                {
+                                    videoWriter.Write(frame);
+                                }
+                                else
+                                {
+                                    videoWriter = new VideoWriter(Path.Combine(savePath, GenerateFileName(savePath)), FourCC.MP4V, 24, new OpenCvSharp.Size(frame.Width, frame.Height));
+                                }
                             }
                         }
 
@@ -348,7 +351,7 @@ namespace PRILETRA
                         
                         foreach (CameraSocketServer.VideoStreamer session in CameraSocketServer.VideoStreamer.ActiveSessions)
                         {
-                            session.Context.WebSocket.Send(waitFrame);
+                            session.Context.WebSocket.Send(CameraSocketServer.waitFrame);
                         }
                     }
                 }
@@ -646,12 +649,15 @@ namespace PRILETRA
 
         private static void StopRecord()
         {
-            if (videoWriter != null && videoWriter.IsOpened())
+            lock (LvLock)
             {
-                videoWriter.Release();
-                videoWriter.Dispose();
-                videoWriter = null;
-                isRecording = false;
+                if (videoWriter != null && videoWriter.IsOpened())
+                {
+                    videoWriter.Release();
+                    videoWriter.Dispose();
+                    videoWriter = null;
+                    isRecording = false;
+                }
             }
         }
 

@@ -27,7 +27,7 @@ namespace PRILETRA
         }
         WebSocketServer wssv = new WebSocketServer("ws://127.0.0.1:8080");
 
-        static byte[] waitFrame;
+        internal static byte[] waitFrame;
 
         public CameraSocketServer()
         {
