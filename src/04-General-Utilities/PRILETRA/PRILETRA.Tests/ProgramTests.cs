@@ -57,6 +57,17 @@ namespace PRILETRA.Tests
                 Assert.True(frames.TryTake(out var liveFrame, Wait));
                 Assert.NotEqual(waitFrame, liveFrame);
                 AssertJpeg(liveFrame);
+                // Started again, each live-view frame is still sent once.
+                Assert.Equal(Answer("camera", "Success", "LiveView started"), run.Send("startlv"));
+                while (frames.TryTake(out liveFrame))
+                {
+                }
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.True(frames.TryTake(out var nextFrame, Wait));
+                    Assert.NotEqual(liveFrame, nextFrame);
+                    liveFrame = nextFrame;
+                }
                 Assert.Equal(Answer("camera", "Success", "LiveView stopped"), run.Send("stoplv"));
             }
         }
@@ -66,6 +77,9 @@ namespace PRILETRA.Tests
         {
             Assert.Equal(Answer("camera", "Failure", "LiveView is OFF"), run.Send("record"));
             Assert.Equal(Answer("camera", "Success", "LiveView started"), run.Send("startlv"));
+            Assert.Equal(Answer("camera", "Success", "Recording started"), run.Send("record"));
+            // Stopped before a frame has opened the writer, recording can start again.
+            Assert.Equal(Answer("camera", "Success", "Recording stopped"), run.Send("stoprecord"));
             Assert.Equal(Answer("camera", "Success", "Recording started"), run.Send("record"));
             Assert.Equal(Answer("camera", "Failure", "Already recording"), run.Send("record"));
             Thread.Sleep(2000);
@@ -98,6 +112,9 @@ namespace PRILETRA.Tests
             {
                 Assert.Equal(Answer("camera", "Success", "[{\"CameraName\":\"Canon EOS R5\",\"CameraSN\":\"012345678901\"},{\"CameraName\":\"Canon EOS 90D\",\"CameraSN\":\"098765432109\"}]"), run.Send("listcam"));
                 Assert.Equal(Answer("camera", "Failure", "camera not found"), run.Send("check"));
+                run.Type("lv");
+                run.Type("start");
+                run.WaitForOutput("SERVER ALREADY STARTED");
             }
         }
 
@@ -116,9 +133,13 @@ namespace PRILETRA.Tests
         {
             using (var run = new ProgramRun("all", true))
             {
-                run.Type("tp");
-                Assert.Equal(Answer("takephoto", "Success", "photo_001.jpg"), run.Next());
-                AssertJpeg(File.ReadAllBytes(Path.Combine(run.SavePath, "photo_001.jpg")));
+                run.Type("refresh");
+                foreach (var name in new[] { "photo_001.jpg", "photo_002.jpg" })
+                {
+                    run.Type("tp");
+                    Assert.Equal(Answer("takephoto", "Success", name), run.Next());
+                    AssertJpeg(File.ReadAllBytes(Path.Combine(run.SavePath, name)));
+                }
                 run.Type("lock");
                 run.WaitForOutput("uilock");
                 run.Type("unlock");

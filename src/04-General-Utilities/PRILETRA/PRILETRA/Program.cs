@@ -130,7 +130,11 @@ namespace PRILETRA
                         break;
                     case "lv":
                         StartLiveView();
-                        MainCamera.LiveViewUpdated += MainCamera_LiveViewUpdated;
+                        if (MainCamera != null)
+                        {
+                            MainCamera.LiveViewUpdated -= MainCamera_LiveViewUpdated;
+                            MainCamera.LiveViewUpdated += MainCamera_LiveViewUpdated;
+                        }
                         break;
                     case "stoplv":
                         StopLiveView();
@@ -247,6 +251,7 @@ namespace PRILETRA
                         break;
                     case "startlv":
                         var isLvOk = StartLiveView();
+                        MainCamera.LiveViewUpdated -= MainCamera_LiveViewUpdated;
                         MainCamera.LiveViewUpdated += MainCamera_LiveViewUpdated;
                         if (isLvOk.Item1)
                         {
@@ -556,10 +561,13 @@ namespace PRILETRA
             try
             {
                 MainCamera.OpenSession();
+                MainCamera.DownloadReady -= MainCamera_DownloadReady;
                 MainCamera.DownloadReady += MainCamera_DownloadReady;
+                MainCamera.ProgressChanged -= MainCamera_ProgressChanged;
                 MainCamera.ProgressChanged += MainCamera_ProgressChanged;
                 MainCamera.SetSetting(PropertyID.SaveTo, (int)SaveTo.Host);
                 MainCamera.SetCapacity(4096, int.MaxValue);
+                MainCamera.CameraHasShutdown -= MainCamera_CameraHasShutdown;
                 MainCamera.CameraHasShutdown += MainCamera_CameraHasShutdown;
             }
             catch (Exception ex)
@@ -656,8 +664,8 @@ namespace PRILETRA
                     videoWriter.Release();
                     videoWriter.Dispose();
                     videoWriter = null;
-                    isRecording = false;
                 }
+                isRecording = false;
             }
         }
 
