@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using OpenCvSharp;
 using WebSocketSharp;
@@ -78,14 +79,14 @@ namespace PRILETRA.Tests
             Assert.Equal(Answer("camera", "Failure", "LiveView is OFF"), run.Send("record"));
             Assert.Equal(Answer("camera", "Success", "LiveView started"), run.Send("startlv"));
             Assert.Equal(Answer("camera", "Success", "Recording started"), run.Send("record"));
-            // Stopped before a frame has opened the writer, recording can start again.
+            // Stopped, recording can start again; a frame that came between may have begun record_001.
             Assert.Equal(Answer("camera", "Success", "Recording stopped"), run.Send("stoprecord"));
             Assert.Equal(Answer("camera", "Success", "Recording started"), run.Send("record"));
             Assert.Equal(Answer("camera", "Failure", "Already recording"), run.Send("record"));
             Thread.Sleep(2000);
             Assert.Equal(Answer("camera", "Success", "Recording stopped"), run.Send("stoprecord"));
             Assert.Equal(Answer("camera", "Success", "LiveView stopped"), run.Send("stoplv"));
-            using (var video = new VideoCapture(Path.Combine(run.SavePath, "record_001.mp4")))
+            using (var video = new VideoCapture(Directory.GetFiles(run.SavePath, "record_*.mp4").Max()))
             using (var frame = new Mat())
             {
                 Assert.True(video.Read(frame) && frame.Width == 640);
