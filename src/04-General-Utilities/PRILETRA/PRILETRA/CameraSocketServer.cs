@@ -122,23 +122,23 @@ namespace PRILETRA
 
         public class ErrorChannel : WebSocketBehavior
         {
-            public static HashSet<ErrorChannel> ActivateSessions = new HashSet<ErrorChannel>();
+            public static HashSet<ErrorChannel> ActiveSessions = new HashSet<ErrorChannel>();
 
             protected override void OnOpen()
             {
                 base.OnOpen();
-                lock (ActivateSessions)
+                lock (ActiveSessions)
                 {
-                    ActivateSessions.Add(this);
+                    ActiveSessions.Add(this);
                 }
             }
 
             protected override void OnClose(CloseEventArgs e)
             {
                 base.OnClose(e);
-                lock (ActivateSessions)
+                lock (ActiveSessions)
                 {
-                    ActivateSessions.Remove(this);
+                    ActiveSessions.Remove(this);
                 }
             }
 
@@ -149,7 +149,7 @@ namespace PRILETRA
 
         public class CameraControl : WebSocketBehavior
         {
-            public static HashSet<CameraControl> ActivateSessions = new HashSet<CameraControl>();
+            public static HashSet<CameraControl> ActiveSessions = new HashSet<CameraControl>();
             private CameraSocketServer _wss;
             public CameraControl(CameraSocketServer wss)
             {
@@ -158,18 +158,18 @@ namespace PRILETRA
             protected override void OnOpen()
             {
                 base.OnOpen();
-                lock (ActivateSessions)
+                lock (ActiveSessions)
                 {
-                    ActivateSessions.Add(this);
+                    ActiveSessions.Add(this);
                 }
             }
 
             protected override void OnClose(CloseEventArgs e)
             {
                 base.OnClose(e);
-                lock (ActivateSessions)
+                lock (ActiveSessions)
                 {
-                    ActivateSessions.Remove(this);
+                    ActiveSessions.Remove(this);
                 }
             }
 
@@ -202,9 +202,9 @@ namespace PRILETRA
             };
 
             string json = JsonConvert.SerializeObject(resultJob);
-            lock (CameraControl.ActivateSessions)
+            lock (CameraControl.ActiveSessions)
             {
-                foreach (CameraControl session in CameraControl.ActivateSessions)
+                foreach (CameraControl session in CameraControl.ActiveSessions)
                 {
                     session.Context.WebSocket.Send(json);
                 }
