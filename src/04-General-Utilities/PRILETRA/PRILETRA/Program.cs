@@ -109,8 +109,8 @@ namespace PRILETRA
 
             while (true)
             {
-                var argus = Console.ReadLine();
-                switch (argus)
+                var cmd = Console.ReadLine();
+                switch (cmd)
                 {
                     case "refresh":
                         RefreshCamera();
