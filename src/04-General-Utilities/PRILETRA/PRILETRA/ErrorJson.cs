@@ -22,8 +22,7 @@ namespace PRILETRA
                 result = result.ToString(),
                 message = message
             };
-            var json = JsonConvert.SerializeObject(construct);
-            return json;
+            return JsonConvert.SerializeObject(construct);
         }
 
     }
