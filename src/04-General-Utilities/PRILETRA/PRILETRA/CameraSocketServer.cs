@@ -194,14 +194,14 @@ namespace PRILETRA
 
         public void SendError(string actionName, ErrorJson.ResultStatus resultStatus, string errorMsg)
         {
-            var resultJob = new
+            var resultObj = new
             {
                 action = actionName,
                 result = resultStatus.ToString(),
                 message = errorMsg
             };
 
-            string json = JsonConvert.SerializeObject(resultJob);
+            string json = JsonConvert.SerializeObject(resultObj);
             lock (CameraControl.ActiveSessions)
             {
                 foreach (CameraControl session in CameraControl.ActiveSessions)
