@@ -66,7 +66,7 @@ namespace PRILETRA
 
             APIHandler = new CanonAPI();
             APIHandler.CameraAdded += APIHandler_CameraAdded;
-            savePath = SetSavePath();
+            savePath = ReadSavePath();
 
             //foreach args
             Console.WriteLine("savepath: " + savePath);
@@ -635,7 +635,7 @@ namespace PRILETRA
             return fileName;
         }
 
-        private static string SetSavePath()
+        private static string ReadSavePath()
         {
             try
             {
